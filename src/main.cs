@@ -11,6 +11,8 @@ using LabFusion.Utilities;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(AntiGrab.AntiGrabMod), "Anti-Grab", "1.0.0")]
+
 namespace AntiGrab;
 
 [HarmonyLib.HarmonyPatch(typeof(RigGrabber), nameof(RigGrabber.Attach))]
