@@ -8,6 +8,7 @@ using Il2CppSLZ.Marrow.Interaction;
 using LabFusion.Data;
 using LabFusion.Entities;
 using LabFusion.Player;
+using LabFusion.Utilities;
 
 namespace LabFusion.Data
 {
@@ -163,8 +164,6 @@ namespace LabFusion.Player
 
 namespace LabFusion.Network
 {
-    using LabFusion.Utilities;
-
     public static class NetworkInfo
     {
         public static bool HasServer;

@@ -72,16 +72,16 @@ public abstract class Game : IDisposable
             Press(player);
     }
 
-    protected static bool Grab(NetworkPlayer grabber, NetworkPlayer target, Handedness hand = Handedness.LEFT)
+    protected static bool Grab(NetworkPlayer grabber, NetworkPlayer target)
     {
-        grabber.Grabber.Attach(hand, target.RigRefs.Grip);
-        return grabber.RigRefs.GetHand(hand).AttachedReceiver != null;
+        grabber.Grabber.Attach(Handedness.LEFT, target.RigRefs.Grip);
+        return grabber.RigRefs.LeftHand.AttachedReceiver != null;
     }
 
-    protected static void Release(NetworkPlayer grabber, Handedness hand = Handedness.LEFT) =>
+    protected static void Release(NetworkPlayer grabber) =>
         new PlayerRepReleaseMessage().OnHandleMessage(new()
         {
-            Sender = grabber.PlayerID.SmallID, Data = new PlayerRepReleaseData { Handedness = hand }
+            Sender = grabber.PlayerID.SmallID, Data = new PlayerRepReleaseData { Handedness = Handedness.LEFT }
         });
 
     // Sends 10 damage and returns the local health left.
