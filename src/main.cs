@@ -36,10 +36,10 @@ internal static class GrabFilter
         var targetsLocal = IsLocalGrip(grip, localNetworkPlayer);
         // A grab on anything other than the local rig is recorded as inactive, which clears that
         // hand's entry. The damage block then only lasts while a hand is on us.
-        if (NetworkPlayerManager.TryGetPlayer(____references.RigManager, out var targetNetworkPlayer))
+        if (NetworkPlayerManager.TryGetPlayer(____references.RigManager, out var grabbingPlayer))
         {
-            GrabProtection.MarkGrab(targetNetworkPlayer.PlayerID, handedness, targetsLocal);
-            if (!targetsLocal || AntiGrabMod.IsAllowed(targetNetworkPlayer.PlayerID))
+            GrabProtection.MarkGrab(grabbingPlayer.PlayerID, handedness, targetsLocal);
+            if (!targetsLocal || AntiGrabMod.IsAllowed(grabbingPlayer.PlayerID))
                 return true;
         }
         else if (!targetsLocal)
