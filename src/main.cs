@@ -295,9 +295,8 @@ public sealed class AntiGrabMod : MelonMod
         if (NetworkInfo.HasServer)
         {
             var others = PlayerIDManager.PlayerIDs.Where(p => !p.IsMe).OrderBy(p => p.SmallID);
-            foreach (var other in others)
+            foreach (var player in others)
             {
-                var player = other;
                 if (!MetadataHelper.TryGetDisplayName(player, out var name) || string.IsNullOrWhiteSpace(name))
                     name = "Player";
                 // Angle brackets are swapped for lookalikes so a display name cannot inject
