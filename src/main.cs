@@ -242,7 +242,7 @@ public sealed class AntiGrabMod : MelonMod
         MultiplayerHooking.OnJoinedServer += ResetLobby;
         MultiplayerHooking.OnStartedServer += ResetLobby;
         // Republishes our list whenever Fusion reapplies the local metadata.
-        LabFusion.Player.LocalPlayer.OnApplyInitialMetadata += MarkPermissionsDirty;
+        LocalPlayer.OnApplyInitialMetadata += MarkPermissionsDirty;
     }
 
     private void MarkPermissionsDirty() => permissionsDirty = true;
@@ -349,13 +349,13 @@ public sealed class AntiGrabMod : MelonMod
             return;
 
         if (permissionsDirty && PlayerIDManager.LocalID != null
-            && LabFusion.Player.LocalPlayer.Metadata != null
-            && LabFusion.Player.LocalPlayer.Metadata.IsValid)
+            && LocalPlayer.Metadata != null
+            && LocalPlayer.Metadata.IsValid)
         {
             // For example, allowing players 111 and 222 publishes "1:111,222".
             var value = string.Join(",", exceptions.Values.Select(p => p.PlatformID.ToString()));
             // The flag stays set if the write fails, so it is retried on the next tick.
-            permissionsDirty = !LabFusion.Player.LocalPlayer.Metadata.Metadata
+            permissionsDirty = !LocalPlayer.Metadata.Metadata
                 .TrySetMetadata(GrabProtection.MetadataKey, "1:" + value);
         }
 
@@ -377,7 +377,7 @@ public sealed class AntiGrabMod : MelonMod
             exceptions.Remove(player.SmallID);
             // Revoking also detaches that player's hands from our rig locally, instead of waiting
             // for their side to react.
-            if (LabFusion.Entities.NetworkPlayerManager.TryGetPlayer(player.SmallID, out var remote) && remote.HasRig)
+            if (NetworkPlayerManager.TryGetPlayer(player.SmallID, out var remote) && remote.HasRig)
                 GrabFilter.ReleaseLocalGrips(remote);
         }
 
@@ -400,15 +400,15 @@ public sealed class AntiGrabMod : MelonMod
     public override void OnDeinitializeMelon()
     {
         // Removing the key stops other players from enforcing a list that is no longer maintained.
-        if (LabFusion.Player.LocalPlayer.Metadata != null && LabFusion.Player.LocalPlayer.Metadata.IsValid)
-            LabFusion.Player.LocalPlayer.Metadata.Metadata.TryRemoveMetadata(GrabProtection.MetadataKey);
+        if (LocalPlayer.Metadata != null && LocalPlayer.Metadata.IsValid)
+            LocalPlayer.Metadata.Metadata.TryRemoveMetadata(GrabProtection.MetadataKey);
         Menu.OnPageOpened -= OnPageOpened;
         MultiplayerHooking.OnPlayerJoined -= OnRosterChanged;
         MultiplayerHooking.OnPlayerLeft -= OnPlayerLeft;
         MultiplayerHooking.OnDisconnected -= ResetLobby;
         MultiplayerHooking.OnJoinedServer -= ResetLobby;
         MultiplayerHooking.OnStartedServer -= ResetLobby;
-        LabFusion.Player.LocalPlayer.OnApplyInitialMetadata -= MarkPermissionsDirty;
+        LocalPlayer.OnApplyInitialMetadata -= MarkPermissionsDirty;
         ResetLobby();
         if (page != null)
             Page.Root.RemovePage(page);
