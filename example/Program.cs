@@ -22,6 +22,7 @@ Console.WriteLine($"Loaded {info.Name} {info.Version}");
 
 var me = PlayerIDManager.LocalID = new() { SmallID = 0, PlatformID = 100 };
 var local = new NetworkPlayer(me);
+Menu.OpenPage(Page.Root);
 
 string line;
 while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
@@ -65,8 +66,6 @@ Func<string> Run(string[] a)
             Lobby.Disconnect();
             return () => "left the lobby";
         case "menu":
-            if (Menu.CurrentPage == null)
-                Menu.OpenPage(Page.Root);
             return ShowMenu;
         case "press":
             Menu.CurrentPage.Elements[int.Parse(a[1]) - 1].Press();
